@@ -52,6 +52,7 @@ namespace Solralia.Maplytics.BatchGeocoding
             set
             {
                 _service = value;
+                _context = new OrganizationServiceContext(_service);
             }
         }
 
@@ -755,7 +756,7 @@ namespace Solralia.Maplytics.BatchGeocoding
 
                     switch (typename.ToLower())
                     {
-                        case "integer":
+                        case "int32":
                             value = ((int)entity.Attributes[attributeName]).ToString();
                             break;
                         case "optionsetvalue":
