@@ -263,23 +263,14 @@ namespace CrmStandIn
             {
                 stored = ((OptionSetValue)stored).Value;
             }
-            else if (stored is Money)
+            else if (stored is EntityReference)
             {
-                stored = ((Money)stored).Value;
-            }
-            else if (stored is EntityReference || stored is Guid)
-            {
-                return Guid.TryParse(text, out id) && id == ((stored as EntityReference)?.Id ?? (Guid)stored);
+                return Guid.TryParse(text, out id) && id == ((EntityReference)stored).Id;
             }
             else if (stored is string)
             {
                 return string.Equals((string)stored, text, StringComparison.OrdinalIgnoreCase)
                     || (ObjectTypeCodes.TryGetValue((string)stored, out code) && text == code.ToString(CultureInfo.InvariantCulture));
-            }
-            else if (stored is bool)
-            {
-                stored = (bool)stored ? 1 : 0;
-                text = text == bool.TrueString ? "1" : text == bool.FalseString ? "0" : text;
             }
             return decimal.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out number)
                 && Convert.ToDecimal(stored, CultureInfo.InvariantCulture) == number;
