@@ -169,7 +169,7 @@ namespace CrmStandIn
                     case "order":
                         string attribute = (string)element.Attribute("attribute");
                         bool descending = (bool?)element.Attribute("descending") ?? false;
-                        Func<Entity, object> key = record => SortKey(record, attribute);
+                        Func<Entity, object> key = record => Value(record, attribute);
                         ordered = ordered == null
                             ? (descending ? found.OrderByDescending(key, ValueComparer) : found.OrderBy(key, ValueComparer))
                             : (descending ? ordered.ThenByDescending(key, ValueComparer) : ordered.ThenBy(key, ValueComparer));
@@ -280,20 +280,6 @@ namespace CrmStandIn
             left == null || right == null ? (left == null ? 0 : 1) - (right == null ? 0 : 1)
             : left is string ? string.Compare((string)left, (string)right, StringComparison.OrdinalIgnoreCase)
             : ((IComparable)left).CompareTo(right));
-
-        private static object SortKey(Entity record, string attribute)
-        {
-            object value = Value(record, attribute);
-            if (value is OptionSetValue)
-            {
-                return ((OptionSetValue)value).Value;
-            }
-            if (value is Money)
-            {
-                return ((Money)value).Value;
-            }
-            return value is EntityReference ? ((EntityReference)value).Name : value;
-        }
 
         private static object Value(Entity record, string attribute)
         {
