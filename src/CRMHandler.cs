@@ -87,7 +87,7 @@ namespace Solralia.Maplytics.BatchGeocoding
                         break;
 
                     case "federation":
-                        if (Convert.ToString(configuration.ServerAddress).ToLowerInvariant().Contains(Convert.ToString(configuration.OrganizationName)))
+                        if (Convert.ToString(configuration.ServerAddress).ToLowerInvariant().Contains(Convert.ToString(configuration.OrganizationName).ToLowerInvariant()))
                         {
                             configuration.OrganizationUri = new Uri(configuration.ServerAddress + "/XRMServices/2011/Organization.svc");
                             configuration.EndpointType = AuthenticationProviderType.Federation;

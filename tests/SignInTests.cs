@@ -37,6 +37,16 @@ namespace BatchGeocoding.Tests
             Assert.Equal(new Uri(server + "/contoso/XRMServices/2011/Organization.svc"), onPremises.OrganizationUri);
             Assert.Null(onPremises.DeviceCredentials);
 
+            // A federated address that already holds the organization name, in any case, is used as it is.
+            ConfigurationDetails federated = new ConfigurationDetails
+            {
+                ServerAddress = server + "/contoso",
+                OrganizationName = "Contoso",
+                EndpointType = AuthenticationProviderType.Federation
+            };
+            Assert.Throws<Exception>(() => handler.Login(federated));
+            Assert.Equal(new Uri(server + "/contoso/XRMServices/2011/Organization.svc"), federated.OrganizationUri);
+
             ConfigurationDetails online = new ConfigurationDetails
             {
                 ServerAddress = server,
