@@ -69,8 +69,6 @@ namespace Solralia.Maplytics.BatchGeocoding
         /// <returns></returns>
         public bool Login(ConfigurationDetails configuration)
         {
-            // methodName is not used in this method.
-            string methodName = "Login: ";
             bool isConnected = false;
             try
             {
@@ -130,7 +128,7 @@ namespace Solralia.Maplytics.BatchGeocoding
                 isConnected = GetOrganizationProxy(configuration);
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // Every failure, including a bad URI or an unreachable server, is reported as a
                 // credentials problem, and the inner message is not kept.
@@ -164,7 +162,7 @@ namespace Solralia.Maplytics.BatchGeocoding
                 WhoAmIRequest request = new WhoAmIRequest();
                 // WhoAmI is a round trip that proves the proxy works. Any failure throws, so
                 // isConnected is never returned as false.
-                WhoAmIResponse response = (WhoAmIResponse)_service.Execute(request);
+                _service.Execute(request);
 
                 isConnected = true;
             }
@@ -260,7 +258,6 @@ namespace Solralia.Maplytics.BatchGeocoding
         /// <returns></returns>
         public Dictionary<string, Object> GetOrganizations(ConfigurationDetails crmConfig)
         {
-            string methodName = string.Empty;
             DiscoveryServiceProxy discoveryServiceProxy = null;
             Dictionary<string, Object> orgData = new Dictionary<string, Object>();
 
@@ -305,7 +302,7 @@ namespace Solralia.Maplytics.BatchGeocoding
             {
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }
@@ -1106,9 +1103,8 @@ namespace Solralia.Maplytics.BatchGeocoding
             EntityMetadata res = null;
             try
             {
-                Entity entity = new Entity(entitylogicalname);
                 RetrieveEntityRequest entityReq = new RetrieveEntityRequest();
-                entityReq.LogicalName = entity.LogicalName;
+                entityReq.LogicalName = entitylogicalname;
                 // EntityFilters.All retrieves the full metadata, including attributes and
                 // relationships, even though only ObjectTypeCode is read.
                 entityReq.EntityFilters = EntityFilters.All;
@@ -1144,7 +1140,7 @@ namespace Solralia.Maplytics.BatchGeocoding
 
                 // ExecuteWorkflow starts the workflow as an asynchronous job and returns once the
                 // job is queued, not when the workflow finishes.
-                ExecuteWorkflowResponse response = (ExecuteWorkflowResponse)_service.Execute(request);
+                _service.Execute(request);
 
 
             }
