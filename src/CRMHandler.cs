@@ -29,7 +29,7 @@ namespace Solralia.Maplytics.BatchGeocoding
         public IOrganizationService _service = null;
         private OrganizationServiceContext _context = null;
 
-        private static bool AcceptAllCertificatePolicy(Object sender, X509Certificate certificate, X509Chain chain,
+        private static bool AcceptValidCertificatePolicy(Object sender, X509Certificate certificate, X509Chain chain,
             System.Net.Security.SslPolicyErrors sslPolicyErrors)
         {
             // Accepts the server certificate only when there are no policy errors, so any chain,
@@ -270,7 +270,7 @@ namespace Solralia.Maplytics.BatchGeocoding
 
                 // This sets a process-wide callback, so it applies to every later HTTPS call in
                 // the process, including the organization proxy built at login.
-                System.Net.ServicePointManager.ServerCertificateValidationCallback = AcceptAllCertificatePolicy;
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = AcceptValidCertificatePolicy;
 
                 discoveryServiceProxy = new DiscoveryServiceProxy(crmConfig.discoConfig, crmConfig.Credentials);
 
@@ -958,7 +958,7 @@ namespace Solralia.Maplytics.BatchGeocoding
 
             Entity Entity = null;
             double latitude = 0.0;
-            double logitude = 0.0;
+            double longitude = 0.0;
             Guid Entityid = Guid.Empty;
 
             try
@@ -978,8 +978,8 @@ namespace Solralia.Maplytics.BatchGeocoding
                 }
                 if (entityInfo.Longitude != null && entityMap.ContainsKey("Longitude"))
                 {
-                    logitude = Convert.ToDouble(entityInfo.Longitude);
-                    Entity[entityMap["Longitude"].ToString()] = logitude;
+                    longitude = Convert.ToDouble(entityInfo.Longitude);
+                    Entity[entityMap["Longitude"].ToString()] = longitude;
                 }
                 if (entityInfo.Id != null)
                 {
@@ -1022,7 +1022,7 @@ namespace Solralia.Maplytics.BatchGeocoding
             // The -1 start value is always overwritten, or an exception is thrown before it is
             // used.
             int? targettypecode = -1;
-            DataTable wclistData = null;
+            DataTable wfListData = null;
 
             try
             {
@@ -1052,21 +1052,21 @@ namespace Solralia.Maplytics.BatchGeocoding
 
                 fexp = new FetchExpression(strFetch);
                 retrieved = _service.RetrieveMultiple(fexp);
-                wclistData = CreateWFListDatatable();
+                wfListData = CreateWFListDatatable();
                 foreach (Entity item in retrieved.Entities)
                 {
-                    DataRow row = wclistData.NewRow();
+                    DataRow row = wfListData.NewRow();
                     // A workflow without a name is listed with an empty string.
                     row["Name"] = item.Attributes.Contains("name") ? item.Attributes["name"] : "";
                     row["Guid"] = item.Id;
-                    wclistData.Rows.Add(row);
+                    wfListData.Rows.Add(row);
                 }
             }
             catch (System.Exception ex)
             {
                 throw new System.Exception(ex.Message);
             }
-            return wclistData;
+            return wfListData;
 
         }
 
