@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using CrmStandIn;
+using Microsoft.Crm.Sdk;
 using Microsoft.Xrm.Sdk;
 
 namespace Solralia.Maplytics.BatchGeocoding.Example
@@ -31,7 +32,7 @@ namespace Solralia.Maplytics.BatchGeocoding.Example
                 "ikl_address_line2", "address1_line2", "ikl_address_line3", "address1_line3", "ikl_city", "address1_city",
                 "ikl_state", "address1_stateorprovince", "ikl_county", "address1_county", "ikl_country", "address1_country",
                 "ikl_zipcode", "address1_postalcode", "ikl_latitude", "address1_latitude", "ikl_longitude", "address1_longitude");
-            Create(organization, "savedquery", "name", "Active Accounts", "returnedtypecode", "account", "querytype", 0, "fetchxml", AccountView);
+            Create(organization, "savedquery", "name", "Active Accounts", "returnedtypecode", "account", "querytype", SavedQueryQueryType.MainApplicationView, "fetchxml", AccountView);
             Create(organization, "account", "name", "Contoso", "address1_line1", "1 Microsoft Way", "address1_city", "Redmond",
                 "address1_stateorprovince", "WA", "address1_postalcode", 98052, "address1_country", "USA", "statecode", new OptionSetValue(0));
             Create(organization, "account", "name", "Fabrikam", "address1_line1", "350 Fifth Avenue", "address1_city", "New York",

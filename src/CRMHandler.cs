@@ -12,6 +12,7 @@ using System.IO;
 using System.Data;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Discovery;
+using Microsoft.Crm.Sdk;
 using Microsoft.Crm.Sdk.Messages;
 using System.ServiceModel;
 
@@ -506,7 +507,7 @@ namespace Solralia.Maplytics.BatchGeocoding
                 ConQueryType = new ConditionExpression();
                 ConQueryType.AttributeName = "querytype";
                 ConQueryType.Operator = ConditionOperator.Equal;
-                ConQueryType.Values.Add(0);
+                ConQueryType.Values.Add(SavedQueryQueryType.MainApplicationView);
 
                 FilterViews = new FilterExpression();
                 FilterViews.FilterOperator = LogicalOperator.And;
@@ -771,7 +772,7 @@ namespace Solralia.Maplytics.BatchGeocoding
                             value = ((EntityReference)entity.Attributes[attributeName]).Name.ToString();
                             break;
                         case "string":
-                            value = ((String)entity.Attributes[attributeName]).ToString();
+                            value = (String)entity.Attributes[attributeName];
                             break;
                         case "double":
                             value = ((double)entity.Attributes[attributeName]).ToString();

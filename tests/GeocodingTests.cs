@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using System.Xml.Linq;
 using CrmStandIn;
+using Microsoft.Crm.Sdk;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Query;
 using Solralia.Maplytics.BatchGeocoding;
@@ -71,10 +72,10 @@ namespace BatchGeocoding.Tests
         [Fact]
         public void RetrieveViewsListsSystemViewsWithAQueryThenUserViews()
         {
-            Guid active = Create("savedquery", "name", "Active Accounts", "returnedtypecode", "account", "querytype", 0, "fetchxml", AccountView);
-            Create("savedquery", "name", "No Query", "returnedtypecode", "account", "querytype", 0, "fetchxml", "");
-            Create("savedquery", "name", "Quick Find", "returnedtypecode", "account", "querytype", 4, "fetchxml", AccountView);
-            Create("savedquery", "name", "Active Contacts", "returnedtypecode", "contact", "querytype", 0, "fetchxml", AccountView);
+            Guid active = Create("savedquery", "name", "Active Accounts", "returnedtypecode", "account", "querytype", SavedQueryQueryType.MainApplicationView, "fetchxml", AccountView);
+            Create("savedquery", "name", "No Query", "returnedtypecode", "account", "querytype", SavedQueryQueryType.MainApplicationView, "fetchxml", "");
+            Create("savedquery", "name", "Quick Find", "returnedtypecode", "account", "querytype", SavedQueryQueryType.QuickFindSearch, "fetchxml", AccountView);
+            Create("savedquery", "name", "Active Contacts", "returnedtypecode", "contact", "querytype", SavedQueryQueryType.MainApplicationView, "fetchxml", AccountView);
             Create("userquery", "name", "Mine", "returnedtypecode", "account");
 
             List<ViewsInfo> views = _handler.RetrieveViews("Account");
