@@ -1,6 +1,6 @@
 // The library's example: CRMHandler against the in-memory CRM stand-in (stubs/CrmStandIn), which
-// it fills with an entity map, a view, two accounts, a workflow and the map key, then runs the
-// jobs in the order a caller would. The coordinates stand for what a geocoder would return.
+// it fills with an entity map, a view, two accounts, a workflow and the map key, then makes the
+// calls in the order a caller would. The coordinates stand for what a geocoder would return.
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -12,7 +12,8 @@ using Xunit;
 
 namespace BatchGeocoding.Tests
 {
-    // Jobs 3 to 10, through CRMHandler with the in-memory organization handed in through Service.
+    // The queries, updates and workflow calls, through CRMHandler with the in-memory organization
+    // handed in through Service.
     public class GeocodingTests
     {
         private const string AccountView = "<fetch version='1.0' mapping='logical' count='2'><entity name='account'><all-attributes /><order attribute='name' /></entity></fetch>";

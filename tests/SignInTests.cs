@@ -7,8 +7,8 @@ using Xunit;
 
 namespace BatchGeocoding.Tests
 {
-    // Jobs 1 and 2 need a CRM server. They run here against a closed port on this machine and
-    // end in their error results, after building the addresses they sign in with.
+    // Login and GetOrganizations need a CRM server. They run here against a closed port on this
+    // machine and end in their error results, after building the addresses they sign in with.
     public class SignInTests
     {
         private static string ClosedServer()
